@@ -1,0 +1,22 @@
+using System;
+using System.Windows.Forms;
+
+namespace Gardenor.Client.Tuner
+{
+    /// <summary>
+    /// Both calls must run before the first window, MainForm, is created.
+    /// </summary>
+    static class Program
+    {
+        /// <summary>
+        /// 應用程式的主要進入點。
+        /// </summary>
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new MainForm());
+        }
+    }
+}
