@@ -43,11 +43,11 @@ namespace Gardenor.Client.Tuner
             }
         }
         /// <summary>
-        /// Each name starts with a backslash because it is appended straight to
+        /// Each name starts with the directory separator because it is appended straight to
         /// Application.StartupPath, which has no trailing separator.
         /// </summary>
-        static readonly string PNG_ARROW_BOTTOM_LEFT = "\\BottomLeft.png";
-        static readonly string PNG_ARROW_BOTTOM_RIGHT = "\\BottomRight.png";
+        static readonly string PNG_ARROW_BOTTOM_LEFT = Path.DirectorySeparatorChar + "BottomLeft.png";
+        static readonly string PNG_ARROW_BOTTOM_RIGHT = Path.DirectorySeparatorChar + "BottomRight.png";
         /// <summary>
         /// Lets RestartTuner's wait-and-reinitialise and ShowError's drawing run one at a time.
         /// </summary>
