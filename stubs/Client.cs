@@ -41,8 +41,11 @@ namespace Gardenor.Otd.Client
         {
             byte frameIndex;
             ProcessedImageCodeHelper.ProcessedImageCode[] codes;
-            while (!disposed && manager.ReadFrame(out frameIndex, out codes))
+            while (!disposed)
             {
+                Thread.Sleep(10);
+                if (!manager.ReadFrame(out frameIndex, out codes))
+                    break;
                 for (int i = 0; i < codes.Length && !disposed; ++i)
                 {
                     var data = new ProcessedImageCodeHelper.PollingData { Type = ProcessedImageCodeHelper.PollingDataType.ProcessedImageCodeData };
@@ -56,7 +59,6 @@ namespace Gardenor.Otd.Client
                         OnSendError(e.Message);
                     }
                 }
-                Thread.Sleep(10);
             }
         }
 
