@@ -164,10 +164,11 @@ namespace Gardenor.Otd
         {
             lock (device)
             {
-                frameIndex = device.FrameIndex++;
+                frameIndex = 0;
                 codes = null;
                 if (generation != device.Generation)
                     return false;
+                frameIndex = device.FrameIndex++;
                 TouchRange[][] frame = device.Cursor < device.Frames.Count ? device.Frames[device.Cursor++] : null;
                 codes = new ProcessedImageCodeHelper.ProcessedImageCode[device.Cameras.Length];
                 for (int i = 0; i < codes.Length; ++i)
