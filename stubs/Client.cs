@@ -144,7 +144,7 @@ namespace Gardenor.Otd.Client
 
         public void LoadSetting()
         {
-            Setting = new ImageProcessorSetting(null, id) { Edge = manager.GetEdge(id, true) };
+            Setting = new ImageProcessorSetting(null, id) { Edge = manager.GetSavedEdge(id) };
         }
 
         public void SaveSetting()

@@ -182,11 +182,11 @@ namespace Gardenor.Otd
             }
         }
 
-        internal CameraEdge GetEdge(DeviceID id, bool saved)
+        internal CameraEdge GetSavedEdge(DeviceID id)
         {
             lock (device)
             {
-                return (saved ? device.SavedEdges : device.Edges)[(int)id];
+                return device.SavedEdges[(int)id];
             }
         }
 
