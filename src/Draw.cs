@@ -56,8 +56,11 @@ namespace Gardenor.Client.Tuner
         {
             base.OnSizeChanged(e);
             // The new bitmap starts transparent and not filled with BackColor, and earlier drawing
-            // is dropped.
-            image = new Bitmap(this.Width, this.Height);
+            // is dropped. A zero size, as in a minimized form, keeps the old bitmap.
+            if (this.Width > 0 && this.Height > 0)
+            {
+                image = new Bitmap(this.Width, this.Height);
+            }
         }
 
         protected override void OnBackColorChanged(EventArgs e)

@@ -49,7 +49,7 @@ namespace Gardenor.Client.Tuner
         static readonly string PNG_ARROW_BOTTOM_LEFT = Path.DirectorySeparatorChar + "BottomLeft.png";
         static readonly string PNG_ARROW_BOTTOM_RIGHT = Path.DirectorySeparatorChar + "BottomRight.png";
         /// <summary>
-        /// Lets RestartTuner's wait-and-reinitialise and ShowError's drawing run one at a time.
+        /// Lets RestartTuner's wait and ShowError's drawing run one at a time.
         /// </summary>
         private object lockObject = new object();
         public MainForm()
@@ -110,6 +110,10 @@ namespace Gardenor.Client.Tuner
             helper.drawUndo = this.DrawUndo;
             helper.restartTuner = RestartTuner;
 
+            if (edgeHelper != null && edgeHelper.g != null)
+            {
+                edgeHelper.g.Dispose();
+            }
             edgeHelper = new CameraEdgeHelper();
             edgeHelper.SendMessage += new Action<string>(ShowMessage);
             edgeHelper.SendError += new Action<string>(ShowError);
@@ -150,8 +154,9 @@ namespace Gardenor.Client.Tuner
         }
 
         /// <summary>
-        /// Waits until the device list is empty and then reinitialises. With no device present,
-        /// DoInitialize starts the monitor that waits for it to return.
+        /// Waits until the device list is empty and then queues the reinitialisation on the UI
+        /// thread, without waiting for it under the lock. With no device present, DoInitialize starts
+        /// the monitor that waits for it to return.
         /// </summary>
         private void RestartTuner()
         {
@@ -169,7 +174,7 @@ namespace Gardenor.Client.Tuner
                         }
                         Thread.Sleep(100);
                     }
-                    DoInitialize();
+                    this.BeginInvoke(new MethodInvoker(DoInitialize));
                 }
             }
             catch (Exception ex)
@@ -206,6 +211,9 @@ namespace Gardenor.Client.Tuner
                         r.Height = 60;
                         g.FillRectangle(dimGrayBrush, r);
                         g.DrawString(error, font, blackBrush, r);
+                        font.Dispose();
+                        blackBrush.Dispose();
+                        dimGrayBrush.Dispose();
                     }
                 }
                 catch (Exception)
@@ -245,7 +253,8 @@ namespace Gardenor.Client.Tuner
                 switch (status)
                 {
                     case CameraEdgeHelper.EdgeStep.BottomLeft:
-                        // Loaded from disk on every call; a missing file throws here.
+                        // Loaded from disk on every call and released once drawn; a missing file
+                        // throws here.
                         img = Image.FromFile(Application.StartupPath + PNG_ARROW_BOTTOM_LEFT);
                         rect = new System.Drawing.Rectangle();
                         rect.X = 0;
@@ -253,6 +262,7 @@ namespace Gardenor.Client.Tuner
                         rect.Width = img.Width;
                         rect.Height = img.Height;
                         g.DrawImage(img, rect);
+                        img.Dispose();
                         IsResetEnable = true;
                         DrawResetTip();
                         ShowMessage(Gardenor.Client.Tuner.Properties.Resources.BottomLeft);
@@ -268,6 +278,7 @@ namespace Gardenor.Client.Tuner
                         rect.Width = img.Width;
                         rect.Height = img.Height;
                         g.DrawImage(img, rect);
+                        img.Dispose();
                         IsResetEnable = true;
                         DrawResetTip();
                         ShowMessage(Gardenor.Client.Tuner.Properties.Resources.BottomRight);
@@ -300,6 +311,9 @@ namespace Gardenor.Client.Tuner
                 Font font = new Font(Font.FontFamily, 25);
                 var blackBrush = new System.Drawing.SolidBrush(System.Drawing.Color.Black);
                 g.DrawString(Gardenor.Client.Tuner.Properties.Resources.DeleteKey, font, blackBrush, this.Width * 0.05f, this.Height * 0.1f);
+                p.Dispose();
+                font.Dispose();
+                blackBrush.Dispose();
             }
         }
 
@@ -395,7 +409,7 @@ namespace Gardenor.Client.Tuner
                     {
                         if (helper.IsSameDevice(devices[0]) == false)
                         {
-                            DoInitialize();
+                            this.Invoke(new MethodInvoker(DoInitialize));
                             return;
                         }
                         this.device = devices[0];
@@ -515,6 +529,9 @@ namespace Gardenor.Client.Tuner
                 Font font = new Font(Font.FontFamily, 25);
                 var blackBrush = new System.Drawing.SolidBrush(System.Drawing.Color.Black);
                 g.DrawString(message, font, blackBrush, this.Width * 0.1f, this.Height * 0.75f);
+                p.Dispose();
+                font.Dispose();
+                blackBrush.Dispose();
             }
         }
         /// <summary>
@@ -534,8 +551,8 @@ namespace Gardenor.Client.Tuner
         }
 
         /// <summary>
-        /// Ignored unless the current step allows reset. A failed reset is reported, but the
-        /// restart wait still runs.
+        /// Ignored unless the current step allows reset. A failed reset is reported, and the restart
+        /// wait runs only if the device has gone.
         /// </summary>
         private void CommandReset(object sender, EventArgs e)
         {
@@ -553,6 +570,10 @@ namespace Gardenor.Client.Tuner
             catch (Exception ex)
             {
                 ShowError(ex.Message);
+                if (DeviceManager.EnumDevices().Length != 0)
+                {
+                    return;
+                }
             }
             RestartDeviceForReset();
         }

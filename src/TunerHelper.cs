@@ -122,7 +122,7 @@ namespace Gardenor.Client.Tuner
         /// <summary>
         /// Fits each up/down camera's lens from the mean pixels of the targets and writes it to the
         /// device. On failure the device is reset and the tuner restarted before the error is sent,
-        /// because RestartTuner holds the lock that ShowError takes.
+        /// so that the error is drawn after the restart has cleared the screen.
         /// </summary>
         private void FitLens()
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Threading;
 
@@ -49,6 +50,20 @@ namespace Gardenor.Client.Tuner.Tests
                 {
                     if (!tuner.HasExited)
                         tuner.Kill();
+                }
+            }
+        }
+
+        [Fact]
+        public void PanelOfAMinimizedFormKeepsADrawingSurface()
+        {
+            using (var panel = new ImagePanel())
+            {
+                // Docked in a minimized form, the panel gets a zero size.
+                panel.Size = Size.Empty;
+                using (Graphics g = panel.CreateCacheGraphics())
+                {
+                    Assert.NotNull(g);
                 }
             }
         }
