@@ -307,11 +307,9 @@ namespace Gardenor.Client.Tuner
         {
             using (Graphics g = PaintPanel.CreateCacheGraphics())
             {
-                Pen p = new Pen(Color.LightGray);
                 Font font = new Font(Font.FontFamily, 25);
                 var blackBrush = new System.Drawing.SolidBrush(System.Drawing.Color.Black);
                 g.DrawString(Gardenor.Client.Tuner.Properties.Resources.DeleteKey, font, blackBrush, this.Width * 0.05f, this.Height * 0.1f);
-                p.Dispose();
                 font.Dispose();
                 blackBrush.Dispose();
             }
@@ -525,11 +523,9 @@ namespace Gardenor.Client.Tuner
             }
             using (Graphics g = PaintPanel.CreateCacheGraphics())
             {
-                Pen p = new Pen(Color.Black);
                 Font font = new Font(Font.FontFamily, 25);
                 var blackBrush = new System.Drawing.SolidBrush(System.Drawing.Color.Black);
                 g.DrawString(message, font, blackBrush, this.Width * 0.1f, this.Height * 0.75f);
-                p.Dispose();
                 font.Dispose();
                 blackBrush.Dispose();
             }
