@@ -30,10 +30,9 @@ namespace Gardenor.Client.Tuner
         }
 
         /// <summary>
-        /// 200 * 10000 ticks of 100 ns each is 200 ms, the gap that counts as the finger having
-        /// lifted.
+        /// 200 ms, the gap that counts as the finger having lifted.
         /// </summary>
-        private static readonly TimeSpan MAX_TIME_SPAN = new TimeSpan(200 * 10000);
+        private static readonly TimeSpan MAX_TIME_SPAN = new TimeSpan(200 * TimeSpan.TicksPerMillisecond);
         private EdgeStep status { get; set; }
         /// <summary>
         /// status -> Action
@@ -214,7 +213,7 @@ namespace Gardenor.Client.Tuner
             }
             catch (Exception e)
             {
-                OnSendError(string.Format("SetStatus {0}:{1}", ts.ToString(), e.Message));
+                OnSendError(string.Format("SetStatus {0}:{1}", ts, e.Message));
             }
         }
 
@@ -248,13 +247,13 @@ namespace Gardenor.Client.Tuner
         {
             // The corner is recorded by the camera on the opposite side: at BottomLeft, device 1
             // if camera 0 sits on the left half, else device 0.
-            bool isCameraeEdgeLeft = screenParam.CameraAttribute[0].Position.X <= screenParam.ActiveArea.MaxX / 2 ? true : false;
+            bool isCameraEdgeLeft = screenParam.CameraAttribute[0].Position.X <= screenParam.ActiveArea.MaxX / 2;
             switch (status)
             {
                 case EdgeStep.BottomLeft:
-                    return isCameraeEdgeLeft ? DeviceID.DeviceID1 : DeviceID.DeviceID0;
+                    return isCameraEdgeLeft ? DeviceID.DeviceID1 : DeviceID.DeviceID0;
                 case EdgeStep.BottomRight:
-                    return isCameraeEdgeLeft ? DeviceID.DeviceID0 : DeviceID.DeviceID1;
+                    return isCameraEdgeLeft ? DeviceID.DeviceID0 : DeviceID.DeviceID1;
                 default:
                     return DeviceID.DeviceIDNone;
             }
@@ -293,16 +292,14 @@ namespace Gardenor.Client.Tuner
             if (rct.count > 1) return;
             if (status == EdgeStep.BottomLeft)
             {
-                byte tmpID = (byte)GetEdgeDeviceID(EdgeStep.BottomLeft);
-                if (deviceId == tmpID && edcLeft.pushPoint(rct.Data[0]))
+                if (deviceId == (byte)GetEdgeDeviceID(EdgeStep.BottomLeft) && edcLeft.pushPoint(rct.Data[0]))
                     SetStatus(EdgeStep.NoLeftTouch);
             }
             // Not an else: after the switch to BottomRight above, this same frame can already be
             // collected for the right corner.
             if (status == EdgeStep.BottomRight)
             {
-                byte tmpID = (byte)GetEdgeDeviceID(EdgeStep.BottomRight);
-                if (deviceId == tmpID && edcRight.pushPoint(rct.Data[0]))
+                if (deviceId == (byte)GetEdgeDeviceID(EdgeStep.BottomRight) && edcRight.pushPoint(rct.Data[0]))
                     SetStatus(EdgeStep.NoRightTouch);
             }
         }
