@@ -304,9 +304,9 @@ namespace Gardenor.Common.Helpers
             {
                 public const int Lazy = 1;
                 public const int Now = 2;
-                public const int BingdingMask = 3;
+                public const int BindingMask = 3;
                 public const int Noload = 4;
-                public const int Deepbing = 8;
+                public const int DeepBind = 8;
             }
 
             private bool LoadFile(string fileName)
