@@ -150,7 +150,6 @@ namespace Gardenor.Client.Tuner
                 }
             }
             this.PaintPanel.Invalidate();
-            return;
         }
 
         /// <summary>
